@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -11,31 +12,65 @@ namespace RuinedBodies.Example
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 2 || args[0] != "host")
+            string mode = args.Length >= 2 ? args[0] : null;
+            if ((mode != "host" && mode != "client") ||
+                (mode == "client" && args.Skip(1).Any(arg => !arg.EndsWith("=ruined") && !arg.EndsWith("=normal"))))
             {
-                Console.Error.WriteLine("usage: host NAME...");
+                Console.Error.WriteLine("usage: host NAME...  |  client NAME=ruined|NAME=normal...");
                 return 2;
             }
 
             GameObject plugin = LoadPlugin();
             NetworkManager game = StartManager("Game");
-            game.StartHost();
-            StartManager("Client").StartClient();
-
-            List<NetworkObject> items = new List<NetworkObject>();
-            foreach (string name in args.Skip(1))
-            {
-                NetworkObject item = BuildItem(name);
-                item.Spawn();
-                item.GetComponent<GrabbableObject>().SetScrapValue(50);
-                items.Add(item);
-            }
-
-            StartManager("Late client").StartClient();
+            List<NetworkObject> items = mode == "host" ? Host(game, args.Skip(1)) : Join(game, args.Skip(1));
             Time.Advance(3f);
             items.ForEach(item => Console.WriteLine(Describe(item)));
             UnityEngine.Object.Destroy(plugin);
             return 0;
+        }
+
+        // This game hosts with one client; each item is spawned here; a second client joins late.
+        private static List<NetworkObject> Host(NetworkManager game, IEnumerable<string> names)
+        {
+            game.StartHost();
+            StartManager("Client").StartClient();
+            List<NetworkObject> items = names.Select(name => Spawn(BuildItem(name), item => item.Spawn())).ToList();
+            StartManager("Late client").StartClient();
+            return items;
+        }
+
+        // This game is client 1 of a remote host, whose spawns reach it and whose decisions follow them.
+        private static List<NetworkObject> Join(NetworkManager game, IEnumerable<string> arguments)
+        {
+            NetworkManager remoteHost = StartManager("Remote host");
+            remoteHost.StartHost();
+            game.StartClient();
+            string[] decisions = arguments.ToArray();
+            List<NetworkObject> items = decisions.Select((argument, index) => Spawn(
+                BuildItem(argument.Substring(0, argument.LastIndexOf('='))),
+                item => game.SpawnManager.SpawnNetworkObjectLocally(item, (ulong)index + 1))).ToList();
+            for (int i = 0; i < items.Count; i++)
+            {
+                SendDecision(remoteHost, game.LocalClientId, items[i].NetworkObjectId, decisions[i].EndsWith("=ruined"));
+            }
+            return items;
+        }
+
+        private static NetworkObject Spawn(NetworkObject item, Action<NetworkObject> spawn)
+        {
+            spawn(item);
+            item.GetComponent<GrabbableObject>().SetScrapValue(50);
+            return item;
+        }
+
+        // The plug-in's decision message as the host's copy of the plug-in sends it: the network id, then ruined.
+        public static void SendDecision(NetworkManager from, ulong clientId, ulong networkId, bool ruined)
+        {
+            using FastBufferWriter writer = new FastBufferWriter(sizeof(ulong) + sizeof(bool), Allocator.Temp);
+            writer.WriteValueSafe(ref networkId);
+            writer.WriteValueSafe(ref ruined);
+            from.CustomMessagingManager.SendNamedMessage(
+                RuinedBodiesPlugin.PluginGuid + ".RuinedDecision.v1", clientId, writer, NetworkDelivery.ReliableSequenced);
         }
 
         // As the mod loader does: a GameObject that carries the plug-in.
