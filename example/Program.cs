@@ -56,7 +56,8 @@ namespace RuinedBodies.Example
             return items;
         }
 
-        private static NetworkObject Spawn(NetworkObject item, Action<NetworkObject> spawn)
+        // Spawns the item and gives it the value of 50 that the game sets.
+        public static NetworkObject Spawn(NetworkObject item, Action<NetworkObject> spawn)
         {
             spawn(item);
             item.GetComponent<GrabbableObject>().SetScrapValue(50);

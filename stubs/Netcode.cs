@@ -51,6 +51,8 @@ namespace Unity.Netcode
             {
                 Singleton = this;
             }
+            SpawnManager = new NetworkSpawnManager();
+            CustomMessagingManager = new CustomMessagingManager(this);
         }
 
         private void OnDestroy()
@@ -115,8 +117,6 @@ namespace Unity.Netcode
         {
             LocalClientId = localClientId;
             IsListening = true;
-            SpawnManager = new NetworkSpawnManager();
-            CustomMessagingManager = new CustomMessagingManager(this);
         }
 
         internal NetworkManager FindInSession(ulong clientId)

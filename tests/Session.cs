@@ -23,7 +23,7 @@ namespace RuinedBodies.Tests
         private readonly List<GameObject> _managers = new List<GameObject>();
 
         // The migration marker is written unless the test gives its own Migration section.
-        public Session(string config = "")
+        public Session(string config = "", bool load = true)
         {
             Folder = Directory.CreateTempSubdirectory("ruinedbodies").FullName;
             Directory.SetCurrentDirectory(Folder);
@@ -39,7 +39,10 @@ namespace RuinedBodies.Tests
                 field.SetValue(null, null);
             }
 
-            Plugin = Program.LoadPlugin();
+            if (load)
+            {
+                Load();
+            }
         }
 
         public string Folder { get; }
@@ -47,12 +50,30 @@ namespace RuinedBodies.Tests
         public string ConfigPath => Path.Combine(Folder, "BepInEx", "config", "chatgpt.ruinedbodies.cfg");
         public string Log => _log.ToString();
 
-        public NetworkManager Start(bool host)
+        // A NetworkManager that is destroyed with the session; the first one made is this game's.
+        public NetworkManager Add()
         {
             NetworkManager manager = Program.StartManager("Manager " + _managers.Count);
             _managers.Add(manager.gameObject);
+            return manager;
+        }
+
+        public NetworkManager Start(bool host)
+        {
+            NetworkManager manager = Add();
             Assert.True(host ? manager.StartHost() : manager.StartClient());
             return manager;
+        }
+
+        public void Load()
+        {
+            Plugin = Program.LoadPlugin();
+        }
+
+        // Spawned on this game's host, with the value of 50 that the game sets.
+        public static NetworkObject SpawnOnHost(string name)
+        {
+            return Program.Spawn(Program.BuildItem(name), item => item.Spawn());
         }
 
         public void Unload()
