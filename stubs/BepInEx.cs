@@ -212,7 +212,7 @@ namespace BepInEx.Configuration
                 {
                     entry.Serialized = text;
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     // An unreadable value leaves the default in place.
                 }

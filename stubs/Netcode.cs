@@ -99,6 +99,7 @@ namespace Unity.Netcode
             }
 
             IsListening = false;
+            IsServer = false;
             if (_host != null && _host != this)
             {
                 _host._clients.Remove(this);
