@@ -21,7 +21,7 @@ namespace RuinedBodies.Example
             }
 
             GameObject plugin = LoadPlugin();
-            NetworkManager game = StartManager("Game");
+            NetworkManager game = CreateManager("Game");
             List<NetworkObject> items = mode == "host" ? Host(game, args.Skip(1)) : Join(game, args.Skip(1));
             Time.Advance(3f);
             items.ForEach(item => Console.WriteLine(Describe(item)));
@@ -33,16 +33,16 @@ namespace RuinedBodies.Example
         private static List<NetworkObject> Host(NetworkManager game, IEnumerable<string> names)
         {
             game.StartHost();
-            StartManager("Client").StartClient();
+            CreateManager("Client").StartClient();
             List<NetworkObject> items = names.Select(name => Spawn(BuildItem(name), item => item.Spawn())).ToList();
-            StartManager("Late client").StartClient();
+            CreateManager("Late client").StartClient();
             return items;
         }
 
         // This game is client 1 of a remote host, whose spawns reach it and whose decisions follow them.
         private static List<NetworkObject> Join(NetworkManager game, IEnumerable<string> arguments)
         {
-            NetworkManager remoteHost = StartManager("Remote host");
+            NetworkManager remoteHost = CreateManager("Remote host");
             remoteHost.StartHost();
             game.StartClient();
             string[] decisions = arguments.ToArray();
@@ -82,7 +82,7 @@ namespace RuinedBodies.Example
             return plugin;
         }
 
-        public static NetworkManager StartManager(string name)
+        public static NetworkManager CreateManager(string name)
         {
             return new GameObject(name).AddComponent<NetworkManager>();
         }

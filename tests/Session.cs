@@ -53,7 +53,7 @@ namespace RuinedBodies.Tests
         // A NetworkManager that is destroyed with the session; the first one made is this game's.
         public NetworkManager Add()
         {
-            NetworkManager manager = Program.StartManager("Manager " + _managers.Count);
+            NetworkManager manager = Program.CreateManager("Manager " + _managers.Count);
             _managers.Add(manager.gameObject);
             return manager;
         }
