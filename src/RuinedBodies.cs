@@ -845,6 +845,16 @@ namespace RuinedBodies
                     item.grabbable = true;
                 }
             }
+
+            // Drop host results for despawned objects so a reused ID does not inherit them; pending ones await a spawn.
+            foreach (ulong networkId in _clientRuinedDecisions.Keys.ToArray())
+            {
+                if (!manager.SpawnManager.SpawnedObjects.ContainsKey(networkId) &&
+                    !_pendingClientDecisions.ContainsKey(networkId))
+                {
+                    _clientRuinedDecisions.Remove(networkId);
+                }
+            }
         }
 
         private void OnClientConnected(ulong clientId)

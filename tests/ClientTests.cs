@@ -21,8 +21,8 @@ namespace RuinedBodies.Tests
             Assert.Equal("Spider body | 1 | Ruined Spider body | Value: $0 | 0 | True | guts pile", Program.Describe(spawnedFirst));
 
             Program.SendDecision(remoteHost, game.LocalClientId, 2, true);
-            NetworkObject decidedFirst = Program.BuildItem("Hoarding bug body");
-            game.SpawnManager.SpawnNetworkObjectLocally(decidedFirst, 2);
+            Time.Advance(2f);
+            NetworkObject decidedFirst = SpawnFromHost(game, "Hoarding bug body", 2);
             Assert.Equal("Hoarding bug body | 2 | Ruined Hoarding bug body | Value: $0 | 0 | True | guts pile", Program.Describe(decidedFirst));
 
             Program.SendDecision(remoteHost, game.LocalClientId, 3, true);
@@ -36,6 +36,13 @@ namespace RuinedBodies.Tests
             Assert.Equal("Thumper body | 4 | Thumper body | Value: $50 | 50 | True | original model", Program.Describe(normal));
             Assert.Contains("Ignored ruined-body decision from non-host client 2.", session.Log);
             Assert.DoesNotContain("Body roll", session.Log);
+
+            // A ruined body despawns; its id, reused later for another item, takes none of its decision.
+            spawnedFirst.Despawn();
+            Time.Advance(2f);
+            NetworkObject reused = SpawnFromHost(game, "Large axle", 1);
+            Time.Advance(2f);
+            Assert.Equal("Large axle | 1 | Large axle | Value: $50 | 50 | True | original model", Program.Describe(reused));
         }
 
         private static NetworkObject SpawnFromHost(NetworkManager game, string name, ulong networkId)
