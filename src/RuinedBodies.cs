@@ -680,7 +680,7 @@ namespace RuinedBodies
 
             try
             {
-                using FastBufferWriter writer = new FastBufferWriter(sizeof(ulong) + sizeof(bool), Allocator.Temp, -1);
+                using FastBufferWriter writer = new FastBufferWriter(sizeof(ulong) + sizeof(bool), Allocator.Temp);
                 writer.WriteValueSafe(ref networkId);
                 writer.WriteValueSafe(ref isRuined);
                 manager.CustomMessagingManager.SendNamedMessage(

@@ -227,10 +227,10 @@ namespace Unity.Netcode
         private readonly MemoryStream _buffer = new MemoryStream();
         private readonly int _maxSize;
 
-        // A maxSize below size means the buffer cannot grow past size.
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
+        // The buffer cannot grow past size.
+        public FastBufferWriter(int size, Allocator allocator)
         {
-            _maxSize = Math.Max(size, maxSize);
+            _maxSize = size;
         }
 
         public void WriteValueSafe(ref ulong value) => Write(BitConverter.GetBytes(value));
